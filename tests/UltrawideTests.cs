@@ -51,4 +51,20 @@ public class UltrawideTests
         Assert.Equal(HideFlags.HideAndDontSave, ultrawide.hideFlags);
     }
 
+    [Fact]
+    public void OptionsListEachSizeOnceBySizeAndApplyTheChosenOne()
+    {
+        Load(1920, 1080);
+        Screen.resolutions = new[] { (1920, 1080, 60), (1280, 1024, 60), (1440, 900, 60), (1920, 1080, 144), (1280, 1024, 75), (2560, 1080, 60) }
+            .Select(m => new Resolution { width = m.Item1, height = m.Item2, refreshRate = m.Item3 }).ToArray();
+
+        var list = new GameObject("Options").AddComponent<ResolutionSetting>().choices;
+        var holder = new GameObject("OptionsHolder").AddComponent<OptionsHolder>();
+        holder.resolutionIndex = 1;
+        holder.SetNonStatic();
+
+        Assert.Equal(new[] { "1280x1024@75", "1440x900@60", "1920x1080@144", "2560x1080@60" }, list.Select(r => $"{r.width}x{r.height}@{r.refreshRate}"));
+        Assert.Equal((1440, 900), (Screen.width, Screen.height));
+    }
+
 }
