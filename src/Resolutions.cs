@@ -11,7 +11,7 @@ namespace Ultrawide
 	internal static class Resolutions
 	{
 		private static readonly MethodInfo Getter = AccessTools.PropertyGetter(typeof(Screen), nameof(Screen.resolutions));
-		private static readonly MethodInfo Sort = AccessTools.Method(typeof(List<Resolution>), nameof(List<object>.Sort), new[] { typeof(Comparison<Resolution>) });
+		private static readonly MethodInfo Sort = AccessTools.Method(typeof(List<Resolution>), nameof(List<Resolution>.Sort), new[] { typeof(Comparison<Resolution>) });
 
 		internal static void Patch(Harmony h)
 		{
